@@ -9,7 +9,7 @@ public static class DistributionServices
 
     public static void AddUpdateService(IServiceCollection services)
     {
-        // One UpdateService instance is shared for the container's whole lifetime.
-        services.AddSingleton<IUpdateService, UpdateService>();
+        // One StoreUpdateService instance is shared for the container's whole lifetime.
+        services.AddSingleton<IUpdateService, StoreUpdateService>();
     }
 }

@@ -12,6 +12,11 @@ namespace LanriRel.Services.Implementations
         /// </summary>
         internal const bool CanOpenStore = false;
 
+        /// <summary>
+        /// The distribution channel of this build, shown after the version in the help window.
+        /// </summary>
+        internal static string Source => DistributionServices.Channel;
+
         public Task<bool> CheckForUpdatesOnStartupAsync(Window owner)
         { _ = owner; return Task.FromResult(false); }
 

@@ -1,0 +1,8 @@
+namespace LanriRel.Helpers;
+
+internal enum StartupIssue
+{
+    FileActivation,
+    DataPreparation,
+    UnexpectedError
+}

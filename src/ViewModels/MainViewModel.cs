@@ -1,0 +1,66 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using LanriRel.Models;
+using LanriRel.Services.Interfaces;
+
+namespace LanriRel.ViewModels;
+
+/// <summary>
+/// The main window: its screens and the player row.
+/// </summary>
+public partial class MainViewModel : ObservableObject
+{
+    private readonly IAudioPlaybackService _playback;
+
+    public LibraryViewModel Library { get; }
+    public FakeAudioDetectorViewModel FakeAudioDetector { get; }
+    public LibraryConverterViewModel Converter { get; }
+
+    /// <summary>The library row selected in the library screen; Play starts it.</summary>
+    [ObservableProperty] private AudioFile? _selectedFile;
+
+    public MainViewModel(IAudioPlaybackService playback, LibraryViewModel library, FakeAudioDetectorViewModel fakeAudioDetector,
+        LibraryConverterViewModel converter)
+    {
+        _playback = playback;
+        Library = library;
+        FakeAudioDetector = fakeAudioDetector;
+        Converter = converter;
+        _playback.PlaybackStateChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(NowPlayingTitle));
+            OnPropertyChanged(nameof(IsPlaying));
+        };
+    }
+
+    public string NowPlayingTitle => _playback.CurrentFile is { } file
+        ? (string.IsNullOrWhiteSpace(file.Title) ? file.FileName : file.Title!)
+        : string.Empty;
+
+    public bool IsPlaying => _playback.IsPlaying;
+
+    public double Volume
+    {
+        get => _playback.Volume;
+        set
+        {
+            _playback.Volume = (float)Math.Clamp(value, 0, 1);
+            OnPropertyChanged();
+        }
+    }
+
+    /// <summary>
+    /// Pauses or resumes the current track; with nothing loaded it plays the selected row, else
+    /// the first row of the library.
+    /// </summary>
+    [RelayCommand]
+    private void PlayPause()
+    {
+        if (_playback.CurrentFile is not null)
+        {
+            _playback.TogglePause();
+            return;
+        }
+        if ((SelectedFile ?? Library.AudioFiles.FirstOrDefault()) is { } file) _playback.Play(file);
+    }
+}
