@@ -198,8 +198,9 @@ public partial class StoreHelpWindow : Window
         InitializeComponent();
         DataContext = _page;
         BuildInfo.Text = AppInfo.FullDisplayVersion + " · " + StoreUpdateService.Source;
-        // Updates stays disabled when no updates page is known.
+        // Updates and Product stay disabled when no store page is known.
         StoreUpdatesButton.IsEnabled = StoreUpdateService.UpdatesPage is not null;
+        StoreProductButton.IsEnabled = StoreUpdateService.ProductPage is not null;
         MaxHeight = SystemParameters.WorkArea.Height;
         MaxWidth = SystemParameters.WorkArea.Width;
         Height = Math.Min(Height, MaxHeight);
