@@ -11,6 +11,7 @@ namespace LanriRel.ViewModels;
 public partial class MainViewModel : ObservableObject
 {
     private readonly IAudioPlaybackService _playback;
+    private readonly ILoggingService _logger;
 
     public LibraryViewModel Library { get; }
     public FakeAudioDetectorViewModel FakeAudioDetector { get; }
@@ -19,10 +20,11 @@ public partial class MainViewModel : ObservableObject
     /// <summary>The library row selected in the library screen; Play starts it.</summary>
     [ObservableProperty] private AudioFile? _selectedFile;
 
-    public MainViewModel(IAudioPlaybackService playback, LibraryViewModel library, FakeAudioDetectorViewModel fakeAudioDetector,
-        LibraryConverterViewModel converter)
+    public MainViewModel(IAudioPlaybackService playback, ILoggingService logger, LibraryViewModel library,
+        FakeAudioDetectorViewModel fakeAudioDetector, LibraryConverterViewModel converter)
     {
         _playback = playback;
+        _logger = logger;
         Library = library;
         FakeAudioDetector = fakeAudioDetector;
         Converter = converter;
@@ -51,7 +53,8 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Pauses or resumes the current track; with nothing loaded it plays the selected row, else
-    /// the first row of the library.
+    /// the first row of the library. A file that cannot be played is logged, as in the detector's
+    /// preview.
     /// </summary>
     [RelayCommand]
     private void PlayPause()
@@ -61,6 +64,14 @@ public partial class MainViewModel : ObservableObject
             _playback.TogglePause();
             return;
         }
-        if ((SelectedFile ?? Library.AudioFiles.FirstOrDefault()) is { } file) _playback.Play(file);
+        if ((SelectedFile ?? Library.AudioFiles.FirstOrDefault()) is not { } file) return;
+        try
+        {
+            _playback.Play(file);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError($"Error playing '{file.FilePath}'", ex);
+        }
     }
 }
