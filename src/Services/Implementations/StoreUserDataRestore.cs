@@ -125,24 +125,10 @@ internal static class StoreUserDataRestore
 
     /// <summary>
     /// A fully qualified folder without links, outside the program's own data and installation
-    /// folders.
+    /// folders: the places an export may not be written to either.
     /// </summary>
-    internal static bool AllowedOutputFolder(string folder)
-    {
-        if (string.IsNullOrWhiteSpace(folder) || !Path.IsPathFullyQualified(folder)) return false;
-        try
-        {
-            var full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            AppStoragePaths.EnsureNoRedirectingLinks(full);
-            return !new[] { AppStoragePaths.DataRoot, AppStoragePaths.WebDataRoot, AppContext.BaseDirectory,
-                    Path.Combine(AppStoragePaths.LocalRoot, "Packages") }
-                .Select(root => Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
-                .Any(root => full.Equals(root, StringComparison.OrdinalIgnoreCase)
-                             || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
-        }
-        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
-        {
-            return false;
-        }
-    }
+    internal static bool AllowedOutputFolder(string folder) =>
+        !string.IsNullOrWhiteSpace(folder) && StoreDataExport.IsAllowedDestination(Path.Combine(folder, "quarantine.json"),
+            AppStoragePaths.DataRoot, AppContext.BaseDirectory, Path.Combine(AppStoragePaths.LocalRoot, "Packages"),
+            AppStoragePaths.WebDataRoot);
 }
