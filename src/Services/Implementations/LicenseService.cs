@@ -111,7 +111,7 @@ public sealed class LicenseService : ILicenseService
         var now = DateTime.UtcNow;
         string? anchor;
         try { anchor = _readAnchor(); }
-        catch (Exception ex) when (ex is PlatformNotSupportedException or UnauthorizedAccessException or System.Security.SecurityException or IOException)
+        catch (Exception ex) when (IsAnchorError(ex))
         { return false; }
         return last <= now && now - last <= GracePeriod && anchor == last.ToString("O");
     }
@@ -122,7 +122,7 @@ public sealed class LicenseService : ILicenseService
         var state = new LicenseState(LicenseStatus.Active, null, key) { LastValidatedUtc = now };
         AtomicFileWriter.WriteAllText(_statePath, JsonSerializer.Serialize(new SavedLicense(key, now)));
         try { _writeAnchor(now.ToString("O")); }
-        catch (Exception ex) when (ex is PlatformNotSupportedException or UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
+        catch (Exception ex) when (IsAnchorError(ex)) { }
         SetState(state);
     }
 
@@ -166,6 +166,10 @@ public sealed class LicenseService : ILicenseService
         CurrentState = state;
         LicenseStateChanged?.Invoke(this, state);
     }
+
+    /// <summary>The registry anchor cannot be read or written (no registry here, or no access).</summary>
+    private static bool IsAnchorError(Exception ex) => ex is PlatformNotSupportedException or UnauthorizedAccessException
+        or System.Security.SecurityException or IOException;
 
     private static string? ReadRegistryAnchor() => StoreMigrationBootstrap.ReadRegistry(RegistryKey, AnchorName);
 
