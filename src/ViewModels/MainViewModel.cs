@@ -12,6 +12,7 @@ public partial class MainViewModel : ObservableObject
 {
     private readonly IAudioPlaybackService _playback;
     private readonly ILoggingService _logger;
+    private readonly IApplicationAccessGate _accessGate;
 
     public LibraryViewModel Library { get; }
     public FakeAudioDetectorViewModel FakeAudioDetector { get; }
@@ -20,11 +21,13 @@ public partial class MainViewModel : ObservableObject
     /// <summary>The library row selected in the library screen; Play starts it.</summary>
     [ObservableProperty] private AudioFile? _selectedFile;
 
-    public MainViewModel(IAudioPlaybackService playback, ILoggingService logger, LibraryViewModel library,
-        FakeAudioDetectorViewModel fakeAudioDetector, LibraryConverterViewModel converter)
+    public MainViewModel(IAudioPlaybackService playback, ILoggingService logger, IApplicationAccessGate accessGate,
+        LibraryViewModel library, FakeAudioDetectorViewModel fakeAudioDetector, LibraryConverterViewModel converter)
     {
         _playback = playback;
         _logger = logger;
+        _accessGate = accessGate;
+        _accessGate.AccessChanged += (_, _) => PlayPauseCommand.NotifyCanExecuteChanged();
         Library = library;
         FakeAudioDetector = fakeAudioDetector;
         Converter = converter;
@@ -52,14 +55,15 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Pauses or resumes the current track; with nothing loaded it plays the selected row, else
+    /// Only while the access gate is unlocked. Pauses or resumes the current track when no row is
+    /// selected or the selected row is the one loaded; otherwise it plays the selected row, else
     /// the first row of the library. A file that cannot be played is logged, as in the detector's
     /// preview.
     /// </summary>
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanPlayPause))]
     private void PlayPause()
     {
-        if (_playback.CurrentFile is not null)
+        if (_playback.CurrentFile is { } current && (SelectedFile is null || ReferenceEquals(SelectedFile, current)))
         {
             _playback.TogglePause();
             return;
@@ -74,4 +78,6 @@ public partial class MainViewModel : ObservableObject
             _logger.LogError($"Error playing '{file.FilePath}'", ex);
         }
     }
+
+    private bool CanPlayPause() => _accessGate.IsUnlocked;
 }
