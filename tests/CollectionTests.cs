@@ -19,7 +19,7 @@ public class CollectionTests
               <POSITION_MARK Name="Roll" Type="4" Start="10" End="18" Num="1" />
               <POSITION_MARK Name="Broken" Type="4" Start="10" />
             </TRACK>
-            <TRACK TrackID="2" Name="Two" Location="file:///music/two.mp3" />
+            <TRACK TrackID="2" Name="Two" Location="file://localhost/music/two.mp3" />
             <TRACK TrackID="3" Name="Stream" Location="http://example.invalid/s.mp3" />
           </COLLECTION>
           <PLAYLISTS>

@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using LanriRel.Helpers;
+using LanriRel.Models;
 using NAudio.Wave;
 using Xunit;
 
@@ -55,6 +56,22 @@ public class LibraryTests
         Assert.Equal(2, library.AudioFiles.Count);
         Assert.All(library.AudioFiles, f => Assert.Equal(("Advertencia", "Cancelado"), (f.Status, f.StatusMessage)));
         Assert.Equal("Escaneo cancelado por el usuario.", library.ProgressText);
+    }
+
+    [Fact]
+    public async Task ProcessPaths_GivesARowItsSavedDjImport()
+    {
+        using var folder = new TempFolder();
+        var path = TestAudio.WriteWav(folder.File("known.wav"), 4410, i => 0.1f);
+        DjImportStore.Default.Save(new DjLibraryImport("Rekordbox XML", folder.File("c.xml"), [new DjTrackData { FilePath = path, Bpm = 126, Key = "8A",
+            Cues = [new DjCue("Drop", 32, 0, null, null, null, null, false, false)] }], [], []));
+        var library = TestLibrary.Create(TestLibrary.UnlockedGate());
+
+        await library.ProcessPathsAsync([path]);
+
+        var row = Assert.Single(library.AudioFiles);
+        Assert.Equal((126.0, "8A", 32.0), (row.Bpm!.Value, row.Key, row.DropCue!.Value));
+        Assert.NotNull(row.ImportedDjData);
     }
 
     [Fact]

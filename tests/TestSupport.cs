@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using LanriRel.Models;
 using LanriRel.Services.Implementations;
 using LanriRel.Services.Interfaces;
@@ -17,6 +18,17 @@ internal sealed class RecordingLog : ILoggingService
 internal sealed class MemorySettings : ISettingsService
 {
     public AppConfig Config { get; } = AppConfig.CreateDefault();
+}
+
+/// <summary>
+/// The program keeps its data under the user's local application data (XDG_DATA_HOME here): the
+/// tests get a fresh one, so they never read or write the real profile.
+/// </summary>
+internal static class TestProfile
+{
+    [ModuleInitializer]
+    internal static void Isolate() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("djhelper-profile-").FullName);
 }
 
 internal sealed class TempFolder : IDisposable

@@ -182,10 +182,12 @@ public static class RekordboxXml
         string.IsNullOrWhiteSpace(filePath) ? string.Empty : new Uri(Path.GetFullPath(filePath)).AbsoluteUri;
 
     /// <summary>
-    /// Only absolute, non-UNC file URIs are accepted; anything else gives an empty path.
+    /// Only absolute, non-UNC file URIs are accepted, where a localhost host (as Rekordbox writes,
+    /// file://localhost/C:/...) counts as no host; anything else gives an empty path.
     /// </summary>
     public static string ParseLocationToLocalPath(string location)
     {
+        if (location.StartsWith("file://localhost/", StringComparison.OrdinalIgnoreCase)) location = "file:///" + location[17..];
         if (string.IsNullOrWhiteSpace(location) ||
             !Uri.TryCreate(location, UriKind.Absolute, out Uri? uri) ||
             !uri.IsFile ||

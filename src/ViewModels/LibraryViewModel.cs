@@ -102,6 +102,8 @@ public partial class LibraryViewModel : ObservableObject
                         {
                             token.ThrowIfCancellationRequested();
                             await audioFile.LoadMetadataAsync();
+                            // A track that a saved DJ import knows gets its BPM, key and cues.
+                            if (DjImportStore.Default.Find(audioFile.FilePath) is { } imported) DjImportStore.Apply(audioFile, imported);
                             
                             // Reads run in parallel, so the shared count is incremented
                             // atomically. For example, the 3rd of 12 files gives 25%.
