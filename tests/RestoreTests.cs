@@ -73,6 +73,8 @@ public class RestoreTests
         var document = await ExportAndRead(folder);
         using var target = new Profile(folder.File("target"));
         target.Imports.Save(Import("Mine"));
+        target.Settings.Config.Language = "pt";
+        target.Settings.Save();
         target.Library.AudioFiles.Add(new AudioFile { FilePath = "/music/c.mp3", Title = "C local" });
         string settingsFile = Path.Combine(target.Root, "app_settings.json"), importsFile = Path.Combine(target.Root, "dj-imports.json");
         var (settingsBefore, importsBefore) = (File.ReadAllBytes(settingsFile), File.ReadAllBytes(importsFile));
@@ -82,7 +84,7 @@ public class RestoreTests
 
         Assert.Equal(settingsBefore, File.ReadAllBytes(settingsFile));
         Assert.Equal(importsBefore, File.ReadAllBytes(importsFile));
-        Assert.Equal("es", target.Settings.Config.Language);
+        Assert.Equal("pt", target.Settings.Config.Language);
         Assert.Equal("Mine", target.Imports.Read().Single().Tracks[0].Title);
         Assert.Equal(["C local"], target.Library.AudioFiles.Select(f => f.Title));
         Assert.False(File.Exists(Path.Combine(target.Root, "restore-pending.json")));

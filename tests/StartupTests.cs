@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using LanriRel.Helpers;
 using LanriRel.Services.Implementations;
@@ -115,32 +116,42 @@ public class StartupTests
     }
 
     [Fact]
-    public void Settings_WritesDefaultsMigratesOnceAndKeepsBrokenFiles()
+    public void Settings_WritesDefaultsInTheStartLanguageMigratesOnceAndKeepsBrokenFiles()
     {
         using var folder = new TempFolder();
         var path = folder.File("app_settings.json");
-        using (var fresh = new SettingsService(new RecordingLog(), path, null))
-            Assert.Equal(3, JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("SettingsSchemaVersion").GetInt32());
-
-        File.WriteAllText(path, """{"Language":"pt","EnableSafeSave":true}""");
-        using (var migrated = new SettingsService(new RecordingLog(), path, null))
+        var culture = CultureInfo.CurrentUICulture;
+        try
         {
-            Assert.False(migrated.Config.EnableSafeSave);
-            var saved = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
-            Assert.Equal((3, false, "pt"), (saved.GetProperty("SettingsSchemaVersion").GetInt32(), saved.GetProperty("EnableSafeSave").GetBoolean(), saved.GetProperty("Language").GetString()));
-        }
-        File.WriteAllText(path, File.ReadAllText(path).Replace("\"EnableSafeSave\": false", "\"EnableSafeSave\": true"));
-        using (var again = new SettingsService(new RecordingLog(), path, null))
-            Assert.True(again.Config.EnableSafeSave);
+            foreach (var (system, expected) in new[] { ("en-US", "en"), ("de-DE", "es") })
+            {
+                File.Delete(path);
+                CultureInfo.CurrentUICulture = new CultureInfo(system);
+                using (var fresh = new SettingsService(new RecordingLog(), path, null))
+                    Assert.Equal((expected, 3), (fresh.Config.Language, JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("SettingsSchemaVersion").GetInt32()));
+                Assert.Equal(expected, StartupLocalization.SelectLanguage(path, folder.File("web.json"), "pt"));
+            }
+            File.WriteAllText(path, """{"Language":"pt","EnableSafeSave":true}""");
+            using (var migrated = new SettingsService(new RecordingLog(), path, null))
+            {
+                Assert.False(migrated.Config.EnableSafeSave);
+                var saved = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+                Assert.Equal((3, false, "pt"), (saved.GetProperty("SettingsSchemaVersion").GetInt32(), saved.GetProperty("EnableSafeSave").GetBoolean(), saved.GetProperty("Language").GetString()));
+            }
+            File.WriteAllText(path, File.ReadAllText(path).Replace("\"EnableSafeSave\": false", "\"EnableSafeSave\": true"));
+            using (var again = new SettingsService(new RecordingLog(), path, null))
+                Assert.True(again.Config.EnableSafeSave);
 
-        File.WriteAllText(path, "{ broken");
-        var log = new RecordingLog();
-        using (var broken = new SettingsService(log, path, null))
-        {
-            Assert.Equal("es", broken.Config.Language);
-            Assert.Single(log.Warnings);
+            File.WriteAllText(path, "{ broken");
+            var log = new RecordingLog();
+            using (var broken = new SettingsService(log, path, null))
+            {
+                Assert.Equal("es", broken.Config.Language);
+                Assert.Single(log.Warnings);
+            }
+            Assert.Equal("{ broken", File.ReadAllText(path));
         }
-        Assert.Equal("{ broken", File.ReadAllText(path));
+        finally { CultureInfo.CurrentUICulture = culture; }
     }
 
     [Fact]

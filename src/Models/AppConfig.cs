@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using LanriRel.Helpers;
 
 namespace LanriRel.Models;
 
@@ -20,5 +21,6 @@ public partial class AppConfig : ObservableObject
     [ObservableProperty] private List<string> _libraryColumns = [];
     [ObservableProperty] private List<string> _customMetadataTemplates = [];
 
-    public static AppConfig CreateDefault() => new() { SettingsSchemaVersion = CurrentSchemaVersion };
+    /// <summary>The language is the one the start chose (StartupLocalization.Language).</summary>
+    public static AppConfig CreateDefault() => new() { SettingsSchemaVersion = CurrentSchemaVersion, Language = StartupLocalization.Language() };
 }
