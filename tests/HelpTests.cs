@@ -90,6 +90,8 @@ public class HelpTests
 
         Assert.Equal("THIRD_PARTY_NOTICES.txt", content.Notices()[0].Label);
         Assert.Contains("TagLibSharp", content.Read(content.Notices()[0]));
+        Assert.Contains("LESSER GENERAL PUBLIC LICENSE", content.Read(content.Notices().Single(n => n.Label == "LGPL-2.1.txt")));
+        Assert.True(File.Exists(Path.Combine(programOutput, "ThirdPartySources", "TagLibSharp-2.3.0-library-source.zip")));
         Assert.Equal(Sha256(content.ArchivePath), content.ArchiveHash(), ignoreCase: true);
     }
 }
