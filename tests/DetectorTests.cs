@@ -101,6 +101,21 @@ public class DetectorTests
             (imported[0].FileName, imported[0].ContainerFormat, imported[0].DeclaredBitrateKbps, imported[0].SpectralCutoffKhz, imported[0].Status, imported[0].SampleRate));
         Assert.Equal(AuthenticityStatus.VerifiedReal, imported[1].Status);
         Assert.Null(imported[1].DeclaredBitDepth);
+
+        // A damaged page partway through the table fails the import instead of ending it early.
+        var damaged = folder.File("damaged.db3");
+        using (var connection = new SqliteConnection("Data Source=" + damaged + ";Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE Tracks (FilePath TEXT); WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 200) " +
+                "INSERT INTO Tracks SELECT '/music/' || i || hex(zeroblob(100)) || '.mp3' FROM n;";
+            command.ExecuteNonQuery();
+        }
+        using (var file = File.OpenWrite(damaged)) { file.Seek(-4096, SeekOrigin.End); file.Write(Enumerable.Repeat((byte)0xFF, 4096).ToArray()); }
+        imported.Clear();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Service().ImportFakinTheFunkDbAsync(damaged, imported.Add, CancellationToken.None));
+        Assert.NotEmpty(imported);
     }
 
     [Fact]

@@ -136,11 +136,13 @@ namespace LanriRel.Helpers
                     // finalized when ReadQuery returns.
                     var row = new SqliteRow(stmt, colIndexByName);
                     // Each step moves the shared statement forward; the loop ends at the first
-                    // result other than SQLITE_ROW.
-                    while (sqlite3_step(stmt) == SQLITE_ROW)
+                    // result other than SQLITE_ROW, and any result but SQLITE_DONE is an error.
+                    while ((rc = sqlite3_step(stmt)) == SQLITE_ROW)
                     {
                         onRow(row);
                     }
+                    if (rc != SQLITE_DONE)
+                        throw new InvalidOperationException($"Error leyendo la consulta SQL ({rc}): {Marshal.PtrToStringUTF8(sqlite3_errmsg(db)) ?? ""}");
                 }
                 finally
                 {
