@@ -729,8 +729,16 @@ public partial class FakeAudioDetectorViewModel : ObservableObject
 
         if (dialog.ShowDialog() == true)
         {
-            await _authenticityService.ExportCsvReportAsync(dialog.FileName, Results);
-            AppDialog.Show("Reporte forense exportado con éxito.", "Exportar", MessageBoxButton.OK, MessageBoxImage.Information);
+            try
+            {
+                await _authenticityService.ExportCsvReportAsync(dialog.FileName, Results);
+                AppDialog.Show("Reporte forense exportado con éxito.", "Exportar", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("Error exportando el reporte CSV", ex);
+                AppDialog.Show("No se pudo exportar el reporte: " + ex.Message, "Exportar", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
