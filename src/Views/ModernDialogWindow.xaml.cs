@@ -18,15 +18,17 @@ public partial class ModernDialogWindow : Window
     private readonly bool _requiresConfirmation;
 
     /// <summary>
-    /// Stays OK when the window closes without going through Finish, for example by Alt+F4.
+    /// A window closed without going through Finish, for example by Alt+F4, keeps the answer
+    /// that Cancel_Click gives, which the constructor sets.
     /// </summary>
-    public MessageBoxResult Result { get; private set; } = MessageBoxResult.OK;
+    public MessageBoxResult Result { get; private set; }
 
     public ModernDialogWindow(string message, string caption, MessageBoxButton buttons, MessageBoxImage icon, MessageBoxResult defaultResult = MessageBoxResult.None)
     {
         InitializeComponent();
         _buttons = buttons;
         _defaultResult = defaultResult;
+        Result = buttons == MessageBoxButton.YesNo ? MessageBoxResult.No : buttons == MessageBoxButton.OK ? MessageBoxResult.OK : MessageBoxResult.Cancel;
         // The acknowledgement checkbox appears only for warnings and errors that offer more than
         // an OK button. An OK-only dialog never asks for it.
         _requiresConfirmation = buttons != MessageBoxButton.OK && (icon == MessageBoxImage.Warning || icon == MessageBoxImage.Error);
@@ -51,7 +53,7 @@ public partial class ModernDialogWindow : Window
         CloseButton.ToolTip = CancelButton.Content;
         PrimaryButton.Content = LocalizationHelper.GetString(usesConfirmation ? "Dialog_Confirm" : "Dialog_Accept", usesConfirmation ? "Confirmar" : "Aceptar");
         ConfirmationLabel.Text = LocalizationHelper.GetString("Dialog_Review", "Revisé los detalles y confirmo esta acción.");
-        if (buttons == MessageBoxButton.YesNo)
+        if (buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel)
         {
             PrimaryButton.Content = LocalizationHelper.GetString("Dialog_Yes", "Sí");
             SecondaryButton.Content = LocalizationHelper.GetString("Dialog_No", "No");
@@ -130,9 +132,10 @@ public partial class ModernDialogWindow : Window
     private void Primary_Click(object sender, RoutedEventArgs e) => Finish(_buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel ? MessageBoxResult.Yes : MessageBoxResult.OK);
     private void Secondary_Click(object sender, RoutedEventArgs e) => Finish(MessageBoxResult.No);
     /// <summary>
-    /// The close button and Escape also end up here. YesNo has no Cancel result, so it answers No.
+    /// The close button and Escape also end up here, and answer with the result the constructor
+    /// set. YesNo has no Cancel result, so it answers No.
     /// </summary>
-    private void Cancel_Click(object sender, RoutedEventArgs e) => Finish(_buttons == MessageBoxButton.YesNo ? MessageBoxResult.No : _buttons == MessageBoxButton.OK ? MessageBoxResult.OK : MessageBoxResult.Cancel);
+    private void Cancel_Click(object sender, RoutedEventArgs e) => Finish(Result);
 
     private void Dialog_PreviewKeyDown(object sender, KeyEventArgs e)
     {
