@@ -243,8 +243,8 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
                 double labelW = 36.0;
                 double labelH = 18.0;
                 // Labels are 36 px wide and kept 2 px inside both edges, so a label can sit
-                // off-centre from its line.
-                double rectX = Math.Clamp(cueX - labelW * 0.5, 2, w - labelW - 2);
+                // off-centre from its line; a control narrower than a label keeps it at the left edge.
+                double rectX = Math.Clamp(cueX - labelW * 0.5, 2, Math.Max(2, w - labelW - 2));
                 var labelRect = new Rect(rectX, 3, labelW, labelH);
 
                 dc.DrawRoundedRectangle(cue.ColorBrush, null, labelRect, 3, 3);
