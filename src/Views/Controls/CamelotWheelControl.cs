@@ -51,8 +51,8 @@ public sealed class CamelotWheelControl : FrameworkElement
             int distance = Math.Abs(clock - HighlightNumber);
             bool active = clock == HighlightNumber;
             // A distance of 11 catches the wrap between 12 and 1. With 12 highlighted, clocks 1
-            // and 11 are compatible.
-            bool compatible = distance is 1 or 11;
+            // and 11 are compatible; with nothing highlighted, none is.
+            bool compatible = HighlightNumber != 0 && distance is 1 or 11;
             Color hue = (TryFindResource($"Camelot{clock}Brush") as SolidColorBrush)?.Color ?? Colors.SlateBlue;
             // A value of 0 highlights nothing, so every segment is drawn at full strength.
             double opacity = HighlightNumber == 0 || active ? 1 : compatible ? 0.9 : 0.25;
