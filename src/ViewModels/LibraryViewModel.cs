@@ -153,6 +153,10 @@ public partial class LibraryViewModel : ObservableObject
                 throw new OperationCanceledException(token);
             }
             
+            // Parallel reads can write their counts out of order, so the final count is written
+            // once more after all of them.
+            ProcessedFilesCount = _processedFilesCountBacking;
+            ProgressValue = 100;
             ProgressText = $"¡Finalizado! Se cargaron {TotalFilesCount} archivos con éxito.";
             _logger.LogInfo($"Successfully loaded metadata for {TotalFilesCount} files.");
         }
