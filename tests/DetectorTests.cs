@@ -83,15 +83,17 @@ public class DetectorTests
     {
         Assert.True(SqliteMapped);
         using var folder = new TempFolder();
-        var database = folder.File("fakinthefunk.db3");
-        using (var connection = new SqliteConnection("Data Source=" + database + ";Pooling=False"))
+        string CreateDatabase(string name, string sql)
         {
+            using var connection = new SqliteConnection("Data Source=" + folder.File(name) + ";Pooling=False");
             connection.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE Tracks (FilePath TEXT, Bitrate INTEGER, CutoffHz REAL, Verdict TEXT);" +
-                "INSERT INTO Tracks VALUES ('/music/a.mp3', 320, 16000, 'Fake (upscaled)'), ('/music/b.flac', 1411, 21500, 'OK');";
+            command.CommandText = sql;
             command.ExecuteNonQuery();
+            return folder.File(name);
         }
+        var database = CreateDatabase("fakinthefunk.db3", "CREATE TABLE Tracks (FilePath TEXT, Bitrate INTEGER, CutoffHz REAL, Verdict TEXT);" +
+            "INSERT INTO Tracks VALUES ('/music/a.mp3', 320, 16000, 'Fake (upscaled)'), ('/music/b.flac', 1411, 21500, 'OK');");
         var imported = new List<AudioAuthenticityResult>();
 
         await Service().ImportFakinTheFunkDbAsync(database, imported.Add, CancellationToken.None);
@@ -103,15 +105,8 @@ public class DetectorTests
         Assert.Null(imported[1].DeclaredBitDepth);
 
         // A damaged page partway through the table fails the import instead of ending it early.
-        var damaged = folder.File("damaged.db3");
-        using (var connection = new SqliteConnection("Data Source=" + damaged + ";Pooling=False"))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "CREATE TABLE Tracks (FilePath TEXT); WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 200) " +
-                "INSERT INTO Tracks SELECT '/music/' || i || hex(zeroblob(100)) || '.mp3' FROM n;";
-            command.ExecuteNonQuery();
-        }
+        var damaged = CreateDatabase("damaged.db3", "CREATE TABLE Tracks (FilePath TEXT); WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 200) " +
+            "INSERT INTO Tracks SELECT '/music/' || i || hex(zeroblob(100)) || '.mp3' FROM n;");
         using (var file = File.OpenWrite(damaged)) { file.Seek(-4096, SeekOrigin.End); file.Write(Enumerable.Repeat((byte)0xFF, 4096).ToArray()); }
         imported.Clear();
         await Assert.ThrowsAsync<InvalidOperationException>(() => Service().ImportFakinTheFunkDbAsync(damaged, imported.Add, CancellationToken.None));
