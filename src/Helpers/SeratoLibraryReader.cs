@@ -32,9 +32,9 @@ var tracks=new List<DjTrackData>();var warnings=new List<string>();
 // When a field name repeats, the last occurrence wins.
 foreach(var entry in records.Where(r=>r.Name=="otrk")){token.ThrowIfCancellationRequested();var fields=Records(entry.Value).GroupBy(r=>r.Name).ToDictionary(g=>g.Key,g=>g.Last().Value);
 // Crates keep the path in ptrk, while database V2 keeps it in pfil.
-string T(string name)=>fields.TryGetValue(name,out var v)?Text(v):"";string raw=ResolvePath(T(crate?"ptrk":"pfil"),path);
+string Field(string name)=>fields.TryGetValue(name,out var v)?Text(v):"";string raw=ResolvePath(Field(crate?"ptrk":"pfil"),path);
 if(raw.Length==0){warnings.Add("Ruta no local omitida.");continue;}
-var track=new DjTrackData{FilePath=raw,Title=T("tsng"),Artist=T("tart"),Album=T("talb"),Genre=T("tgen"),Year=T("ttyr"),Bpm=DjCollectionReader.D(T("tbpm")),Key=T("tkey"),Comments=T("tcom"),DurationSeconds=DjCollectionReader.D(T("tlen"))??0};
+var track=new DjTrackData{FilePath=raw,Title=Field("tsng"),Artist=Field("tart"),Album=Field("talb"),Genre=Field("tgen"),Year=Field("ttyr"),Bpm=DjCollectionReader.ParseDouble(Field("tbpm")),Key=Field("tkey"),Comments=Field("tcom"),DurationSeconds=DjCollectionReader.ParseDouble(Field("tlen"))??0};
 tracks.Add(ReadAudioTags(track,warnings));
 }
 // "%%" in a crate file name separates nested crate names.
