@@ -111,14 +111,14 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
         dc.DrawRoundedRectangle(BackgroundBrush, new Pen(BorderBrush, 1.0), rect, 6, 6);
 
         // Zona superior de Hot Cues y regla de tiempo inferior
-        double rulerHeight = 26.0;
-        double spectrumAreaHeight = 18.0;
-        double spectrumY = rulerHeight;
+        double cueStripHeight = 26.0;
+        double rulerHeight = 18.0;
+        double spectrumY = cueStripHeight;
         // The band sits between the 26 px cue strip and the 18 px ruler. For h = 200 it is 156 px
         // tall, centred at y = 104.
-        double cxHeight = h - rulerHeight - spectrumAreaHeight;
+        double spectrumHeight = h - cueStripHeight - rulerHeight;
 
-        double trackCenterY = spectrumY + cxHeight * 0.5;
+        double trackCenterY = spectrumY + spectrumHeight * 0.5;
 
         // Línea central base premium
         dc.DrawLine(new Pen(CenterlineBrush, 1.0),
@@ -134,7 +134,7 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
             double barWidth = Math.Max(1.5, step - 0.5);
 
             // The 2 px margin keeps a full-scale bar from touching the cue strip or the ruler.
-            double maxAmplitude = cxHeight * 0.5 - 2.0;
+            double maxAmplitude = spectrumHeight * 0.5 - 2.0;
 
             var highPen = new Pen(HighBrush, barWidth);
             var midPen = new Pen(MidBrush, barWidth);
@@ -209,7 +209,7 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
                 double tx = (t / totalSec) * w;
                 
                 // Marca inferior
-                dc.DrawLine(new Pen(BorderBrush, 1.0), new Point(tx, h - 18.0), new Point(tx, h - 18.0 + 4.0));
+                dc.DrawLine(new Pen(BorderBrush, 1.0), new Point(tx, h - rulerHeight), new Point(tx, h - rulerHeight + 4.0));
                 
                 var ts = TimeSpan.FromSeconds(t);
                 var labelText = new FormattedText(
@@ -221,7 +221,7 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
                     RulerTextBrush,
                     VisualTreeHelper.GetDpi(this).PixelsPerDip);
                     
-                dc.DrawText(labelText, new Point(tx - (labelText.Width * 0.5), h - 18.0 + 4.0));
+                dc.DrawText(labelText, new Point(tx - (labelText.Width * 0.5), h - rulerHeight + 4.0));
             }
         }
 
@@ -237,7 +237,7 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
                 // Línea vertical del Cue
                 var cuePen = new Pen(cue.ColorBrush, 1.5);
                 cuePen.Freeze();
-                dc.DrawLine(cuePen, new Point(cueX, rulerHeight - 4), new Point(cueX, h - 18));
+                dc.DrawLine(cuePen, new Point(cueX, cueStripHeight - 4), new Point(cueX, h - rulerHeight));
 
                 // Etiqueta con el slot (letra) del Cue en la parte superior (Rekordbox Style)
                 double labelW = 36.0;
@@ -306,11 +306,11 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
         }
 
         // Chequear clic sobre un Hot Cue Tag
-        double rulerHeight = 26.0;
+        double cueStripHeight = 26.0;
         // Only the top 26 px strip tests cues. The first cue in list order within 20 px of its
         // unclamped line wins. CueClicked fires before SeekRequested, and the return stops the
         // general seek.
-        if (pos.Y <= rulerHeight)
+        if (pos.Y <= cueStripHeight)
         {
             var cues = HotCues;
             if (cues != null)
@@ -370,7 +370,7 @@ public class RekordboxSpectralWaveformControl : FrameworkElement
             var targetTime = TimeSpan.FromSeconds(ratio * TotalDuration.TotalSeconds);
             // Minutes are padded to two digits and only tenths of a second are shown, truncated,
             // so 83.45 s reads "01:23.4".
-            ToolTip = $"Posición: {(int)targetTime.TotalMinutes:D2}:{targetTime.Seconds:D2}.{(int)(targetTime.Milliseconds / 100)} (Haz clic para reproducir)";
+            ToolTip = $"Posición: {(int)targetTime.TotalMinutes:D2}:{targetTime.Seconds:D2}.{targetTime.Milliseconds / 100} (Haz clic para reproducir)";
         }
         else
         {
