@@ -11,7 +11,7 @@ namespace LanriRel.Converters;
 public class CamelotSegmentBorderThicknessConverter : IValueConverter
 {
     // Pre-allocate Thickness instances to reduce memory allocation
-    private static readonly Thickness ZeroThickness = new Thickness(0.5);
+    private static readonly Thickness InactiveThickness = new Thickness(0.5);
     private static readonly Thickness ActiveThickness = new Thickness(2.0);
     private static readonly Thickness CompatibleThickness = new Thickness(1.0);
 
@@ -36,8 +36,8 @@ public class CamelotSegmentBorderThicknessConverter : IValueConverter
             }
         }
 
-        // ZeroThickness holds 0.5, the width used for unrelated segments and for non-int input.
-        return ZeroThickness;
+        // Unrelated segments and non-int input get the thin 0.5 border.
+        return InactiveThickness;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
