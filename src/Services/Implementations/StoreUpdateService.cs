@@ -18,7 +18,7 @@ namespace LanriRel.Services.Implementations
         internal static string Source => DistributionServices.Channel;
 
         public Task<bool> CheckForUpdatesOnStartupAsync(Window owner)
-        { _ = owner; return Task.FromResult(false); }
+            => Task.FromResult(false);
 
         internal static Uri? BuildStoreUri(bool canOpenStore, bool productPage, string? productId = null)
         {
@@ -31,11 +31,11 @@ namespace LanriRel.Services.Implementations
                 : null;
         }
 
-        internal static Uri? UpdatesPage { get; } = BuildStoreUri(false, false);
+        internal static Uri? UpdatesPage { get; } = BuildStoreUri(CanOpenStore, false);
         /// <summary>
         /// Stays null even when the metadata is present, because canOpenStore is false.
         /// </summary>
-        internal static Uri? ProductPage { get; } = BuildStoreUri(false, true,
+        internal static Uri? ProductPage { get; } = BuildStoreUri(CanOpenStore, true,
             typeof(StoreUpdateService).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(a => a.Key == "StoreProductId")?.Value);
     }
