@@ -495,7 +495,7 @@ namespace LanriRel.Helpers
                             ushort bits = reader.ReadUInt16();
 
                             bool isPcm = tag == 1;
-                            // 🚨 C1: WAVEFORMATEXTENSIBLE (tag 0xFFFE) debe leer BitsPerSample principal
+                            // WAVEFORMATEXTENSIBLE (tag 0xFFFE) debe leer BitsPerSample principal
                             // y SubFormat en offset 24 para validar KSDATAFORMAT_SUBTYPE_PCM
                             if (tag == 0xFFFE && chunkSize >= 40)
                             {

@@ -102,8 +102,8 @@ namespace LanriRel.Views
             }
 
             // Draw grid lines for dB measures (-20, -40, -60, -80)
-            double[] db_grid = new double[] { -20, -40, -60, -80 };
-            foreach (var db in db_grid)
+            double[] dbGrid = new double[] { -20, -40, -60, -80 };
+            foreach (var db in dbGrid)
             {
                 // 0 dB is at the top and -90 dB at the bottom. With h = 90, -20 dB gives y = 20.
                 double y = (-db / 90.0) * h;

@@ -23,10 +23,9 @@ internal static class StoreHelpContent
         // "es", so the resource needs all three languages.
         var normalized = requested is "en" or "pt" ? requested : "es";
 
-        var helpFile = "WebHelp.json";
         // Single throws unless exactly one embedded resource name ends with this file name.
         var resourceName = Assembly.GetExecutingAssembly().GetManifestResourceNames()
-            .Single(n => n.EndsWith(helpFile, StringComparison.Ordinal));
+            .Single(n => n.EndsWith("WebHelp.json", StringComparison.Ordinal));
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)!;
         using var document = JsonDocument.Parse(stream);
         var root = document.RootElement.GetProperty("languages");
